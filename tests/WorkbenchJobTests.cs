@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Xml.Linq;
+using Xunit;
+
+namespace SqlDebugger.Poc.Extension.Tests
+{
+    public class WorkbenchJobTests
+    {
+        private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+
+        [Fact]
+        public void ExportsResultSetsAsWorkbook()
+        {
+            using (var workbench = new TestWorkbench())
+            using (var response = workbench.Send("POST", "/results/xlsx", "{\"fileName\":\"report\",\"resultSets\":["
+                + "{\"columns\":[\"id\",\"name\",\"price\",\"active\"],\"rows\":[[1,\"alpha\",3.5,true],[2,null,10,false]]},"
+                + "{\"columns\":[\"n\"],\"rows\":[[7]]}]}"))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("attachment; filename=\"report.xlsx\"", response.Content.Headers.GetValues("Content-Disposition").Single());
+                using (var archive = new ZipArchive(new MemoryStream(response.Content.ReadAsByteArrayAsync().Result)))
+                {
+                    var first = Rows(archive, 1);
+                    Assert.Equal(new[] { "inlineStr:id", "inlineStr:name", "inlineStr:price", "inlineStr:active" }, first[0]);
+                    Assert.Equal(new[] { ":1", "inlineStr:alpha", ":3.5", "b:1" }, first[1]);
+                    Assert.Equal(new[] { ":2", ":", ":10", "b:0" }, first[2]);
+                    Assert.Equal(new[] { ":7" }, Rows(archive, 2)[1]);
+                    Assert.Contains("sheet2.xml", XDocument.Load(archive.GetEntry("xl/_rels/workbook.xml.rels")!.Open()).ToString());
+                }
+            }
+        }
+
+        private static string[][] Rows(ZipArchive archive, int sheet)
+            => XDocument.Load(archive.GetEntry("xl/worksheets/sheet" + sheet + ".xml")!.Open()).Descendants(Main + "row")
+                .Select(row => row.Elements(Main + "c").Select(cell => (string?)cell.Attribute("t") + ":" + string.Concat(cell.Descendants().Where(e => e.Name.LocalName is "v" or "t").Select(e => e.Value))).ToArray())
+                .ToArray();
+
+        [Fact]
+        public void HealthAndLicenseStatusReportAFreshTrial()
+        {
+            using (var workbench = new TestWorkbench())
+            {
+                var (status, health) = workbench.SendJson("GET", "/health");
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Contains("profiles", ((System.Collections.IEnumerable)health["capabilities"]).Cast<object>());
+                var license = (Dictionary<string, object>)health["license"];
+                Assert.Equal("trial", license["state"]);
+                Assert.Equal("3 trial days remaining", license["message"]);
+
+                var (licenseStatus, licenseJson) = workbench.SendJson("GET", "/license/status");
+                Assert.Equal(HttpStatusCode.OK, licenseStatus);
+                Assert.Equal(true, licenseJson["canUse"]);
+                Assert.Equal(72, licenseJson["hoursRemaining"]);
+            }
+        }
+
+        [Fact]
+        public void ImportsASignedLicenseAndRefusesAnAlteredOne()
+        {
+            using (var workbench = new TestWorkbench())
+            {
+                string license = TestWorkbench.SignedLicense();
+                var (altered, alteredJson) = workbench.SendJson("POST", "/license/import", new { license = license.Replace("Quantity=2", "Quantity=9") });
+                Assert.Equal(HttpStatusCode.BadRequest, altered);
+                Assert.Equal("invalid_license", TestWorkbench.Error(alteredJson));
+
+                var (status, json) = workbench.SendJson("POST", "/license/import", new { license });
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal("licensed", json["state"]);
+                Assert.Equal("Test Customer", json["customerName"]);
+                Assert.Equal("licensed", workbench.SendJson("GET", "/license/status").json["state"]);
+            }
+        }
+    }
+}
