@@ -276,7 +276,9 @@ namespace SqlDebugger.Poc.Extension
             {
                 using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    socket.Connect(new IPEndPoint(IPAddress.Parse("8.8.8.8"), 65530));
+                    // SQLDEBUG_LAN_PROBE_ADDRESS replaces the public probe address, for machines
+                    // that must not reach it.
+                    socket.Connect(new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("SQLDEBUG_LAN_PROBE_ADDRESS") ?? "8.8.8.8"), 65530));
                     // Connecting a UDP socket only selects a local endpoint. A loopback result
                     // falls through to the DNS lookup below instead of being returned.
                     if (socket.LocalEndPoint is IPEndPoint endpoint && !IPAddress.IsLoopback(endpoint.Address))
