@@ -1,4 +1,5 @@
 # Sourced by the start command and the test command: what the stand-ins need on this machine.
+source "$(dirname "${BASH_SOURCE[0]}")/SqlServer/start.sh"
 # An X display for the clipboard (Xvfb when none is set).
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:57

@@ -76,5 +76,37 @@ namespace SqlDebugger.Poc.Extension.Tests
                 Assert.Equal("licensed", workbench.SendJson("GET", "/license/status").json["state"]);
             }
         }
+    
+        internal const string Sample = "{\"server\":\"127.0.0.1,14330\",\"database\":\"sample\",\"authentication\":{\"mode\":\"windows\"},\"options\":{\"encrypt\":false,\"maximumRowsPerResult\":ROWS},\"query\":QUERY}";
+
+        internal static string Request(string query, int rows = 200)
+            => Sample.Replace("ROWS", rows.ToString()).Replace("QUERY", TestWorkbench.Json.Serialize(query));
+
+        [Fact]
+        public void ExecutesQueriesOnTheSqlServerStandIn()
+        {
+            using (var workbench = new TestWorkbench())
+            {
+                var (status, json) = workbench.SendJson("POST", "/execute", Request("SELECT id, name, email FROM customers ORDER BY id; SELECT count(*) AS total FROM customers;", rows: 2));
+                Assert.Equal(HttpStatusCode.OK, status);
+                var sets = ((System.Collections.ArrayList)json["resultSets"]).Cast<Dictionary<string, object>>().ToArray();
+                Assert.Equal(2, sets.Length);
+                Assert.Equal(new object[] { "id", "name", "email" }, ((System.Collections.ArrayList)sets[0]["columns"]).ToArray());
+                var rows = ((System.Collections.ArrayList)sets[0]["rows"]).Cast<System.Collections.ArrayList>().ToArray();
+                Assert.Equal(2, rows.Length);
+                Assert.Equal(new object?[] { 2, "Charles Babbage", null }, rows[1].ToArray());
+                Assert.Equal(true, sets[0]["truncated"]);
+                Assert.Equal(false, sets[1]["truncated"]);
+                Assert.Equal(-1, json["recordsAffected"]);
+
+                var update = workbench.SendJson("POST", "/execute", Request("UPDATE customers SET active = active;"));
+                Assert.Equal(3, update.json["recordsAffected"]);
+
+                var (failed, error) = workbench.SendJson("POST", "/execute", Request("SELECT * FROM no_such_table;"));
+                Assert.Equal(HttpStatusCode.BadGateway, failed);
+                Assert.Equal("sql_error", TestWorkbench.Error(error));
+                Assert.Equal(208, ((Dictionary<string, object>)error["error"])["number"]);
+            }
+        }
     }
 }
