@@ -108,5 +108,26 @@ namespace SqlDebugger.Poc.Extension.Tests
                 Assert.Equal(208, ((Dictionary<string, object>)error["error"])["number"]);
             }
         }
+
+        [Fact]
+        public void LoadsTheSchemaOfTheSampleDatabase()
+        {
+            using (var workbench = new TestWorkbench())
+            {
+                var (status, json) = workbench.SendJson("POST", "/schema", Request(""));
+                Assert.Equal(HttpStatusCode.OK, status);
+                var objects = ((System.Collections.ArrayList)json["objects"]).Cast<Dictionary<string, object>>().ToArray();
+                Assert.Equal(new[] { "active_customers:view", "customers:table", "customer_count:function", "deactivate_customer:procedure" },
+                    objects.Select(value => value["name"] + ":" + value["type"]).ToArray());
+                var columns = ((System.Collections.ArrayList)objects[1]["columns"]).Cast<Dictionary<string, object>>().ToArray();
+                Assert.Equal(new[] { "1 id integer False True", "2 name character varying False False", "3 email text True False", "4 active boolean False False" },
+                    columns.Select(column => $"{column["ordinal"]} {column["name"]} {column["dataType"]} {column["nullable"]} {column["identity"]}").ToArray());
+                Assert.Equal(100, columns[1]["maxLength"]);
+                Assert.Equal(10, columns[0]["precision"]);
+                Assert.Empty((System.Collections.ArrayList)objects[2]["columns"]);
+                Assert.Equal(4, json["objectCount"]);
+                Assert.Equal(6, json["columnCount"]);
+            }
+        }
     }
 }
