@@ -50,6 +50,7 @@ namespace SqlDebugger.Poc.Extension
         private const int OpenBrowserCommandId = 0x0100;
         private const int InstallSslCertificateCommandId = 0x0101;
         private const int UseSslCommandId = 0x0102;
+        private const int RunConfiguredQueryCommandId = 0x0103;
         private const string LoopbackPrefix = "http://127.0.0.1:17843/";
         private const string LanListenerPrefix = "http://+:17843/";
         private const string SecureLanListenerPrefix = "https://+:17843/";
@@ -72,6 +73,7 @@ namespace SqlDebugger.Poc.Extension
                 AddCommand(commandService, OpenBrowserCommandId, OpenBrowser);
                 AddCommand(commandService, InstallSslCertificateCommandId, InstallSslCertificate);
                 AddSslToggleCommand(commandService);
+                AddCommand(commandService, RunConfiguredQueryCommandId, () => _ = JoinableTaskFactory.RunAsync(RunConfiguredQueryAsync));
                 try
                 {
                     // Starts on loopback only, so nothing is reachable from the LAN until
@@ -399,7 +401,7 @@ namespace SqlDebugger.Poc.Extension
                         if (j > 0) builder.Append(" | ");
                         // A null cell, or one that converts to null, prints as "NULL". Cells are
                         // joined with " | " in column order.
-                        builder.Append(Convert.ToString(row[j], CultureInfo.InvariantCulture) ?? "NULL");
+                        builder.Append(row[j] is null ? "NULL" : Convert.ToString(row[j], CultureInfo.InvariantCulture) ?? "NULL");
                     }
                     builder.AppendLine();
                 }

@@ -34,7 +34,7 @@ namespace SqlDebugger.Poc.Extension.Tests
         [Fact]
         public void LoadsCommandsAndLoopbackListener()
         {
-            Assert.Contains("Tools commands: Copy Workbench Pairing Link, Install Certificate for SSL, Use SSL for Workbench", host.StartupOutput);
+            Assert.Contains("Tools commands: Copy Workbench Pairing Link, Install Certificate for SSL, Use SSL for Workbench, Run Configured Query", host.StartupOutput);
             var anonymous = Send("GET", Loopback + "health", authorized: false);
             Assert.Equal(HttpStatusCode.Unauthorized, anonymous.status);
             Assert.Contains("browser_pairing_required", anonymous.body);
@@ -76,6 +76,19 @@ namespace SqlDebugger.Poc.Extension.Tests
             Assert.Equal("false", File.ReadAllText(preference));
 
             Assert.Contains("SQLWire could not configure SSL.", host.Run("install-ssl"));
+        }
+
+        [Fact]
+        public void RunsTheConfiguredQueryIntoTheOutputPane()
+        {
+            string output = host.Run("run-query", "query completed successfully.");
+            Assert.Contains("Connecting to 127.0.0.1,14330 / sample...", output);
+            Assert.Contains("name | email\n", output);
+            Assert.Contains("Charles Babbage | NULL\n", output);
+            Assert.Contains("PASS: query completed successfully.", output);
+
+            using (var unset = new HostProcess(null))
+                Assert.Contains("SQLDEBUG_CONNECTION_STRING is not set.", unset.Run("run-query", "run this command again."));
         }
 
         [Fact]

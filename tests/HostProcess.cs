@@ -17,7 +17,8 @@ namespace SqlDebugger.Poc.Extension.Tests
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
 
-        public HostProcess() : this(null) { }
+        public HostProcess() : this("Data Source=127.0.0.1,14330;Initial Catalog=sample;Integrated Security=true;Encrypt=false",
+            "SELECT name, email FROM customers ORDER BY id") { }
 
         internal HostProcess(string? connectionString, string? query = null)
         {
@@ -48,14 +49,15 @@ namespace SqlDebugger.Poc.Extension.Tests
         public string DataFolder => Path.Combine(Profile, "data");
 
         /// <summary>
-        /// Types a command and returns what the host printed until the SSL check that ends it.
+        /// Types a command and returns what the host printed until the SSL check that ends it, or
+        /// until the given text.
         /// </summary>
-        public string Run(string command)
+        public string Run(string command, string until = "Use SSL for Workbench:")
         {
             int from;
             lock (output) from = output.Length;
             process.StandardInput.WriteLine(command);
-            return WaitFor(from, "Use SSL for Workbench:");
+            return WaitFor(from, until);
         }
 
         private string WaitFor(int from, string marker)

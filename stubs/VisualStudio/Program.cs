@@ -35,6 +35,7 @@ namespace VisualStudioStandIn
             ["pairing-link"] = (0x0100, "Copy Workbench Pairing Link"),
             ["install-ssl"] = (0x0101, "Install Certificate for SSL"),
             ["use-ssl"] = (0x0102, "Use SSL for Workbench"),
+            ["run-query"] = (0x0103, "Run Configured Query"),
         };
 
         [STAThread]
@@ -90,13 +91,12 @@ namespace VisualStudioStandIn
                 return;
             }
             Console.WriteLine("Tools > " + command.text);
-            string before = ReadClipboard();
             commandService.FindCommand(new CommandID(CommandSet, command.id)).Invoke();
             // Other programs can't read this process's clipboard while no window loop runs, so the
-            // host shows what a command put there.
-            string after = ReadClipboard();
-            if (after != before)
-                Console.WriteLine("[clipboard] " + after);
+            // host shows what the pairing command put there. It reads only its own clipboard: a
+            // clipboard that another such host owns would never answer.
+            if (command.id == 0x0100)
+                Console.WriteLine("[clipboard] " + ReadClipboard());
             PrintSslCheck(commandService);
         }
 
