@@ -129,5 +129,20 @@ namespace SqlDebugger.Poc.Extension.Tests
                 Assert.Equal(6, json["columnCount"]);
             }
         }
+
+        [Fact]
+        public void ServesTheWorkbenchPageWithASessionCookieOnLoopback()
+        {
+            using (var workbench = new TestWorkbench())
+            using (var response = workbench.Send("GET", "/"))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
+                Assert.Contains("<title>SQLWire</title>", response.Content.ReadAsStringAsync().Result);
+                Assert.StartsWith("SQLWIRE_SESSION=" + TestWorkbench.Token, response.Headers.GetValues("Set-Cookie").Single());
+                Assert.Equal("DENY", response.Headers.GetValues("X-Frame-Options").Single());
+                Assert.Contains("connect-src 'self'", response.Headers.GetValues("Content-Security-Policy").Single());
+            }
+        }
     }
 }
