@@ -64,6 +64,7 @@ namespace SqlDebugger.Poc.Extension.Tests
         public void UseSslIsRefusedWithoutCertificateAndTurnsOff()
         {
             string preference = Path.Combine(host.DataFolder, "SQLWire", "ssl.enabled");
+            Directory.CreateDirectory(Path.GetDirectoryName(preference)!);
             File.Delete(preference);
             string refused = host.Run("use-ssl");
             Assert.Contains("Install the SQLWire SSL certificate for the current LAN address before enabling SSL.", refused);
