@@ -34,15 +34,15 @@ namespace SqlDebugger.Poc.Extension
                             resultSets.Add(resultSet);
                             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                             {
-                                // The rows past the limit are still read through, so the reader
-                                // can move on to the next result set, but only marked.
+                                // Rows past the limit are read through to reach the next result
+                                // set; they only mark this one as truncated.
                                 if (resultSet.Rows.Count >= maxRows)
                                 {
                                     resultSet.Truncated = true;
                                     continue;
                                 }
                                 var row = new object?[columns.Length];
-                                reader.GetValues(row!);
+                                reader.GetValues(row);
                                 for (int i = 0; i < row.Length; i++)
                                     if (row[i] == DBNull.Value) row[i] = null;
                                 resultSet.Rows.Add(row);

@@ -28,7 +28,6 @@ namespace SqlDebugger.Poc.Extension.Tests
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
             };
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Profile, "data");
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Profile, "config");
@@ -38,9 +37,7 @@ namespace SqlDebugger.Poc.Extension.Tests
             if (query != null) start.EnvironmentVariables["SQLDEBUG_QUERY"] = query;
             process = Process.Start(start)!;
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { };
             process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
             StartupOutput = WaitFor(0, "Use SSL for Workbench:");
         }
 

@@ -47,7 +47,7 @@ internal sealed class TdsSession(TcpClient client, string postgres)
                         // The batch runs beside the reader, so an attention can cancel it.
                         case SqlBatch: running = RunBatchAsync(BatchText(message.payload)); break;
                         case Attention: await CancelAsync(); break;
-                        default: await SendAsync(Error(new Tokens(), 50000, $"TDS message type {message.type} is not supported by this stand-in.", done: true)); break;
+                        default: await SendAsync(Error(new Tokens(), 50000, $"TDS message type {message.type} is not supported by this stand-in.")); break;
                     }
                 }
             }
@@ -137,7 +137,7 @@ internal sealed class TdsSession(TcpClient client, string postgres)
         }
         catch (Exception ex) when (ex is NpgsqlException or ArgumentException)
         {
-            return Error(tokens, 4060, $"Cannot open database \"{database}\" requested by the login. {ex.Message}", done: true);
+            return Error(tokens, 4060, $"Cannot open database \"{database}\" requested by the login. {ex.Message}");
         }
         tokens.EnvChange(1, Utf16(database), Utf16(""));
         tokens.EnvChange(7, [5, 0x09, 0x04, 0xD0, 0x00, 0x34], [0]); // SQL_Latin1_General_CP1_CI_AS
@@ -185,7 +185,7 @@ internal sealed class TdsSession(TcpClient client, string postgres)
         }
         catch (PostgresException ex) when (!Volatile.Read(ref attention))
         {
-            Error(tokens, Number(ex.SqlState), ex.MessageText, done: true);
+            Error(tokens, Number(ex.SqlState), ex.MessageText);
         }
         catch (Exception) when (Volatile.Read(ref attention))
         {
@@ -219,12 +219,15 @@ internal sealed class TdsSession(TcpClient client, string postgres)
         _ => 50000,
     };
 
-    private static byte[] Error(Tokens tokens, int number, string message, bool done)
+    /// <summary>
+    /// An ERROR token (class 16) and the DONE that ends the request with it.
+    /// </summary>
+    private static byte[] Error(Tokens tokens, int number, string message)
     {
         var error = new Tokens().UInt((uint)number).Byte(1).Byte(16).UShort(message.Length).Bytes(Encoding.Unicode.GetBytes(message))
             .Bytes(Utf16("SQLSERVER-STANDIN")).Bytes(Utf16("")).UInt(1);
         tokens.Byte(0xAA).UShort(error.Length).Bytes(error.ToArray());
-        return (done ? tokens.Done(0x02, 0, null) : tokens).ToArray();
+        return tokens.Done(0x02, 0, null).ToArray();
     }
 
     /// <summary>

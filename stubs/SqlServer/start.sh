@@ -23,9 +23,7 @@ if ! psql -h 127.0.0.1 -p 54329 -U postgres -Atc "SELECT 1 FROM pg_database WHER
     psql -q -h 127.0.0.1 -p 54329 -U postgres -c "CREATE DATABASE sample" >>"$standin_log"
     psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p 54329 -U postgres -d sample -f "$SQLSERVER_STANDIN_DIR/sample.sql" >>"$standin_log"
 fi
-if [ -f "$SQLSERVER_STANDIN_DIR/catalog.sql" ]; then
-    psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p 54329 -U postgres -d sample -f "$SQLSERVER_STANDIN_DIR/catalog.sql" >>"$standin_log" 2>&1
-fi
+psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p 54329 -U postgres -d sample -f "$SQLSERVER_STANDIN_DIR/catalog.sql" >>"$standin_log" 2>&1
 
 # A new Kerberos realm each run (tickets last a day): the KDC, the stand-in's service principals
 # and a ticket for the user who runs this.

@@ -169,7 +169,7 @@ namespace VisualStudioStandIn
     /// <summary>
     /// The service provider Visual Studio hands to a package, with the services this package asks for.
     /// </summary>
-    internal sealed class Host : IOleServiceProvider, IServiceProvider, Microsoft.VisualStudio.Shell.IAsyncServiceProvider, IComAsyncServiceProvider
+    internal sealed class Host : IOleServiceProvider, Microsoft.VisualStudio.Shell.IAsyncServiceProvider, IComAsyncServiceProvider
     {
         private static readonly Type JoinableTaskType = typeof(AsyncPackage).Assembly.GetType("Microsoft.VisualStudio.Shell.IVsTaskJoinableTask")
             ?? Type.GetType("Microsoft.VisualStudio.Shell.IVsTaskJoinableTask, Microsoft.VisualStudio.Shell.Framework", true)!;
@@ -238,9 +238,9 @@ namespace VisualStudioStandIn
             return StandIn.Create<IVsTaskCompletionSource>(new Members
             {
                 ["get_Task"] = _ => task,
-                ["SetResult"] = args => source.TrySetResult(args[0]) ? null : null,
-                ["SetCanceled"] = _ => source.TrySetCanceled() ? null : null,
-                ["SetFaulted"] = args => source.TrySetException(Marshal.GetExceptionForHR((int)args[0]) ?? new Exception("HRESULT " + args[0])) ? null : null,
+                ["SetResult"] = args => { source.TrySetResult(args[0]); return null; },
+                ["SetCanceled"] = _ => { source.TrySetCanceled(); return null; },
+                ["SetFaulted"] = args => { source.TrySetException(Marshal.GetExceptionForHR((int)args[0]) ?? new Exception("HRESULT " + args[0])); return null; },
             });
         }
 
@@ -255,8 +255,6 @@ namespace VisualStudioStandIn
         }, JoinableTaskType, TaskEventsType);
 
         private object? Find(Guid service) => services.TryGetValue(service, out var value) ? value : null;
-
-        public object? GetService(Type serviceType) => Find(serviceType.GUID);
 
         public Task<object?> GetServiceAsync(Type serviceType) => Task.FromResult(Find(serviceType.GUID));
 
