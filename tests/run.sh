@@ -4,6 +4,7 @@
 set -u
 cd "$(dirname "$0")/.."
 export XDG_DATA_HOME="$(mktemp -d)" XDG_CONFIG_HOME="$(mktemp -d)"
+SQLSERVER_STANDIN_RELOAD_SAMPLE=1
 source stubs/environment.sh
 log="$(mktemp)"
 dotnet test tests/SqlDebugger.Poc.Extension.Tests.csproj 2>&1 | tee "$log"

@@ -132,7 +132,8 @@ internal sealed class TdsSession(TcpClient client, string postgres)
         var tokens = new Tokens();
         try
         {
-            connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(postgres) { Database = database }.ConnectionString);
+            // Unpooled: the test command drops and reloads the sample database under a running stand-in.
+            connection = new NpgsqlConnection(new NpgsqlConnectionStringBuilder(postgres) { Database = database, Pooling = false }.ConnectionString);
             await connection.OpenAsync();
         }
         catch (Exception ex) when (ex is NpgsqlException or ArgumentException)

@@ -19,6 +19,11 @@ if ! runuser -u postgres -- "$pg_bin/pg_isready" -q -h 127.0.0.1 -p 54329; then
     runuser -u postgres -- "$pg_bin/pg_ctl" -D "$SQLWIRE_STANDINS/pg" -l "$SQLWIRE_STANDINS/pg/server.log" -w \
         -o "-p 54329 -k /tmp -c listen_addresses=127.0.0.1" start >>"$standin_log"
 fi
+# The test command sets SQLSERVER_STANDIN_RELOAD_SAMPLE for a freshly loaded sample database; the
+# start command keeps it as the user left it.
+if [ -n "${SQLSERVER_STANDIN_RELOAD_SAMPLE:-}" ]; then
+    psql -q -h 127.0.0.1 -p 54329 -U postgres -c "DROP DATABASE IF EXISTS sample WITH (FORCE)" >>"$standin_log"
+fi
 if ! psql -h 127.0.0.1 -p 54329 -U postgres -Atc "SELECT 1 FROM pg_database WHERE datname = 'sample'" | grep -q 1; then
     psql -q -h 127.0.0.1 -p 54329 -U postgres -c "CREATE DATABASE sample" >>"$standin_log"
     psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -p 54329 -U postgres -d sample -f "$SQLSERVER_STANDIN_DIR/sample.sql" >>"$standin_log"
