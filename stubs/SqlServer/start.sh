@@ -22,7 +22,7 @@ fi
 # The test command sets SQLSERVER_STANDIN_RELOAD_SAMPLE for a freshly loaded sample database; the
 # start command keeps it as the user left it.
 if [ -n "${SQLSERVER_STANDIN_RELOAD_SAMPLE:-}" ]; then
-    psql -q -h 127.0.0.1 -p 54329 -U postgres -c "DROP DATABASE IF EXISTS sample WITH (FORCE)" >>"$standin_log"
+    psql -q -h 127.0.0.1 -p 54329 -U postgres -c "DROP DATABASE IF EXISTS sample WITH (FORCE)" >>"$standin_log" 2>&1
 fi
 if ! psql -h 127.0.0.1 -p 54329 -U postgres -Atc "SELECT 1 FROM pg_database WHERE datname = 'sample'" | grep -q 1; then
     psql -q -h 127.0.0.1 -p 54329 -U postgres -c "CREATE DATABASE sample" >>"$standin_log"
