@@ -50,8 +50,6 @@ namespace VisualStudioStandIn
                 result = interfaces[0].Name + " stand-in";
             else
                 result = method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-            if (Environment.GetEnvironmentVariable("VS_STANDIN_TRACE") == "1")
-                Console.Error.WriteLine("[stand-in] " + interfaces[0].Name + "." + method.Name + (member == null ? " (default)" : string.Empty));
             return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
         }
     }
