@@ -40,19 +40,20 @@ namespace SqlDebugger.Poc.Extension
         private readonly ProductLicenseService licenseService;
         private Task listenTask;
 
-        public BrowserCommandListener(string prefix, string bearerToken, string pairingToken, string allowedOrigin, Action<string> log, IBrowserDebugController debugController, ProductLicenseService licenseService)
+        public BrowserCommandListener(string prefix, string bearerToken, string browserSessionToken, string pairingToken, string allowedOrigin, Action<string> log, IBrowserDebugController debugController, ProductLicenseService licenseService)
         {
             if (string.IsNullOrWhiteSpace(prefix)) throw new ArgumentException("A listener prefix is required.", nameof(prefix));
             if (string.IsNullOrWhiteSpace(bearerToken)) throw new ArgumentException("A bearer token is required.", nameof(bearerToken));
+            if (string.IsNullOrWhiteSpace(browserSessionToken)) throw new ArgumentException("A browser session token is required.", nameof(browserSessionToken));
             Prefix = prefix.EndsWith("/", StringComparison.Ordinal) ? prefix : prefix + "/";
             listener.Prefixes.Add(Prefix);
             // The scheme is checked on the prefix as passed in, before the trailing slash was
             // added. Only the ending differs, so the result is the same.
             secureCookies = prefix.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
             this.bearerToken = bearerToken;
-            // The session token handed to paired browsers is taken from the bearer token. Changing
-            // one without the other changes which headers and cookies IsAuthorized accepts.
-            browserSessionToken = bearerToken;
+            // Paired and loopback browsers get only the session token, so a browser never holds the
+            // bearer token, and the session token can be replaced without rotating the bearer.
+            this.browserSessionToken = browserSessionToken;
             AddPairingToken(pairingToken);
             this.allowedOrigin = string.IsNullOrWhiteSpace(allowedOrigin) ? null : allowedOrigin;
             this.log = log;

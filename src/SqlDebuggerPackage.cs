@@ -41,7 +41,12 @@ namespace SqlDebugger.Poc.Extension
         /// initializer, a token file is read or created every time the package is constructed.
         /// </summary>
         private readonly string apiToken = Environment.GetEnvironmentVariable("SQLDEBUG_API_TOKEN")
-            ?? LoadOrCreateBrowserToken();
+            ?? LoadOrCreateBrowserToken("browser-access.token");
+        /// <summary>
+        /// Paired and loopback browsers get this stored token, never apiToken, so a browser holds
+        /// no API credential and deleting the file ends every browser session.
+        /// </summary>
+        private readonly string browserSessionToken = LoadOrCreateBrowserToken("browser-session.token");
         private BrowserCommandListener? browserListener;
         private IBrowserDebugController? debugController;
         private string? listenerStartupError;
@@ -117,7 +122,7 @@ namespace SqlDebugger.Poc.Extension
             string? allowedOrigin = Environment.GetEnvironmentVariable("SQLDEBUG_ALLOWED_ORIGIN");
             // The long-lived apiToken is reused on every restart, while the pairing token is per
             // link. Loopback startup passes null because no link has been issued yet.
-            var next = new BrowserCommandListener(prefix, apiToken, pairingToken, allowedOrigin,
+            var next = new BrowserCommandListener(prefix, apiToken, browserSessionToken, pairingToken, allowedOrigin,
                 LogListenerMessage, debugController, licenseService);
             next.Start();
             browserListener = next;
@@ -172,11 +177,11 @@ namespace SqlDebugger.Poc.Extension
             }
         }
 
-        private static string LoadOrCreateBrowserToken()
+        private static string LoadOrCreateBrowserToken(string fileName)
         {
             string directory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SQLWire");
-            string path = Path.Combine(directory, "browser-access.token");
+            string path = Path.Combine(directory, fileName);
             try
             {
                 if (File.Exists(path))

@@ -54,7 +54,8 @@ namespace SqlDebugger.Poc.Extension.Tests
 
             var paired = Send("POST", "http://" + address + ":17843/pair", "{\"token\":\"" + link.Groups[1].Value + "\"}", authorized: false);
             Assert.Equal(HttpStatusCode.OK, paired.status);
-            Assert.StartsWith("SQLWIRE_SESSION=" + HostProcess.Token, paired.response.Headers.GetValues("Set-Cookie").Single());
+            string session = File.ReadAllText(Path.Combine(host.DataFolder, "SQLWire", "browser-session.token"));
+            Assert.StartsWith("SQLWIRE_SESSION=" + session + ";", paired.response.Headers.GetValues("Set-Cookie").Single());
             var wrong = Send("POST", "http://" + address + ":17843/pair", "{\"token\":\"" + new string('0', 64) + "\"}", authorized: false);
             Assert.Equal(HttpStatusCode.Unauthorized, wrong.status);
             Assert.Contains("invalid_pairing_code", wrong.body);

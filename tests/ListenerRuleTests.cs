@@ -36,7 +36,7 @@ namespace SqlDebugger.Poc.Extension.Tests
                 Assert.Equal("invalid_pairing_code", TestWorkbench.Error(workbench.SendJson("POST", "/pair", new { token = "wrong" }, anonymous).json));
 
                 var withCookie = new HttpRequestMessage(HttpMethod.Get, workbench.BaseAddress + "health");
-                withCookie.Headers.Add("Cookie", "SQLWIRE_SESSION=" + TestWorkbench.Token);
+                withCookie.Headers.Add("Cookie", "SQLWIRE_SESSION=" + TestWorkbench.SessionToken);
                 Assert.Equal(HttpStatusCode.OK, anonymous.SendAsync(withCookie).Result.StatusCode);
             }
         }
@@ -50,7 +50,7 @@ namespace SqlDebugger.Poc.Extension.Tests
                 Assert.Equal(HttpStatusCode.OK, workbench.SendJson("POST", "/pair", new { token = "pair-token" }, anonymous).status);
                 var (status, json) = workbench.SendJson("POST", "/pair", new { token = "pair-token" }, anonymous);
                 Assert.Equal(HttpStatusCode.OK, status);
-                Assert.Equal(TestWorkbench.Token, json["browserSessionToken"]);
+                Assert.Equal(TestWorkbench.SessionToken, json["browserSessionToken"]);
 
                 var tokens = (Dictionary<string, DateTime>)typeof(BrowserCommandListener).GetField("pairingTokens", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(workbench.Listener);
                 lock (tokens) tokens["pair-token"] = DateTime.UtcNow.AddSeconds(-1);

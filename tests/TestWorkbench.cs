@@ -22,6 +22,7 @@ namespace SqlDebugger.Poc.Extension.Tests
     internal sealed class TestWorkbench : IDisposable
     {
         public const string Token = "test-token-0123456789";
+        public const string SessionToken = "test-session-0123456789";
         public static readonly AsymmetricCipherKeyPair Keys = CreateKeys();
         public static readonly string PublicKey = Convert.ToBase64String(
             SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(Keys.Public).GetDerEncoded());
@@ -39,7 +40,7 @@ namespace SqlDebugger.Poc.Extension.Tests
             License = new ProductLicenseService(Path.Combine(Folder, "state"), Path.Combine(Folder, "marker"), () => Now, PublicKey);
             var port = FreePort();
             BaseAddress = "http://127.0.0.1:" + port + "/";
-            Listener = new BrowserCommandListener(BaseAddress, Token, "pair-token", allowedOrigin, _ => { }, debugController!, License);
+            Listener = new BrowserCommandListener(BaseAddress, Token, SessionToken, "pair-token", allowedOrigin, _ => { }, debugController!, License);
             Listener.Start();
             Client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
         }

@@ -139,7 +139,7 @@ namespace SqlDebugger.Poc.Extension.Tests
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
                 Assert.Contains("<title>SQLWire</title>", response.Content.ReadAsStringAsync().Result);
-                Assert.StartsWith("SQLWIRE_SESSION=" + TestWorkbench.Token, response.Headers.GetValues("Set-Cookie").Single());
+                Assert.StartsWith("SQLWIRE_SESSION=" + TestWorkbench.SessionToken + ";", response.Headers.GetValues("Set-Cookie").Single());
                 Assert.Equal("DENY", response.Headers.GetValues("X-Frame-Options").Single());
                 Assert.Contains("connect-src 'self'", response.Headers.GetValues("Content-Security-Policy").Single());
             }
