@@ -35,9 +35,9 @@ WHERE o.is_ms_shipped = 0
   AND o.type IN ('U', 'V', 'IF', 'TF', 'P', 'FN')
 ORDER BY s.name, o.name, c.column_id;";
 
-            // Keys are "schema.object" and compare case-insensitively, so one entry collects every
-            // column row of an object whatever the letter case of the returned names.
-            var objects = new Dictionary<string, DatabaseSchemaObject>(StringComparer.OrdinalIgnoreCase);
+            // Keys are "schema.object" and compare ordinally, so under a case-sensitive collation
+            // two objects whose names differ only in letter case keep their own entries.
+            var objects = new Dictionary<string, DatabaseSchemaObject>(StringComparer.Ordinal);
             using (var connection = new SqlConnection(connectionString))
             {
                 await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
@@ -86,7 +86,7 @@ ORDER BY s.name, o.name, c.column_id;";
             }
 
             // Rows already arrive sorted by the server, but the final order is re-imposed here
-            // with the same case-insensitive comparison used for the keys.
+            // case-insensitively.
             var orderedObjects = objects.Values
                 .OrderBy(value => value.schema, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(value => value.name, StringComparer.OrdinalIgnoreCase)

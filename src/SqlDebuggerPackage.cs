@@ -216,7 +216,7 @@ namespace SqlDebugger.Poc.Extension
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{rootCertificatePath}\"")
                 {
                     UseShellExecute = true
-                });
+                })?.Dispose();
                 VsShellUtilities.ShowMessageBox(this,
                     "SSL was configured for localhost, this computer, and " + address + ".\r\n\r\n"
                     + "The public root certificate was exported to:\r\n" + rootCertificatePath + "\r\n\r\n"

@@ -120,6 +120,7 @@ namespace SqlDebugger.Poc.Extension
             }
             catch (Exception exception)
             {
+                sourceDialogGuardCancellation?.Cancel();
                 throw new InvalidOperationException("SSDT debugger startup failed: " + exception.GetBaseException().Message);
             }
 
