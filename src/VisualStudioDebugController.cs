@@ -24,7 +24,7 @@ namespace SqlDebugger.Poc.Extension
         private const uint WindowMessageCommand = 0x0111;
         private const uint ButtonMessageClick = 0x00F5;
         private const int DialogResultCancel = 2;
-        private const int FrameEditorPropertyId = -3011;
+        private const int FrameEditorPropertyId = (int)__VSFPROPID.VSFPROPID_ViewHelper;
 
         private delegate bool EnumWindowsCallback(IntPtr window, IntPtr parameter);
 
@@ -107,7 +107,7 @@ namespace SqlDebugger.Poc.Extension
                 // This must run after the editor is connected and before execution starts, because
                 // it forces the results splitter into its visible state on the frame that is
                 // active at that moment.
-                SuppressBrokenSsdResultsSplitterTransition();
+                SuppressBrokenSsdtResultsSplitterTransition();
 
                 if (dte.ActiveDocument?.Selection is TextSelection selection)
                 {
@@ -612,8 +612,8 @@ namespace SqlDebugger.Poc.Extension
                 if (document?.Selection is TextSelection selection) state.line = selection.ActivePoint.Line;
                 if (document?.Object("TextDocument") is TextDocument textDocument)
                 {
-                    var points = textDocument.StartPoint.CreateEditPoint();
-                    state.source = points.GetText(textDocument.EndPoint);
+                    var editPoint = textDocument.StartPoint.CreateEditPoint();
+                    state.source = editPoint.GetText(textDocument.EndPoint);
                 }
                 var frame = dte.Debugger.CurrentStackFrame;
                 if (frame is not null)
@@ -675,32 +675,32 @@ namespace SqlDebugger.Poc.Extension
             foreach (var container in containers)
             {
                 if (container is null) continue;
-                var historyItem = GetProperty(container, "QEResultSet");
-                if (historyItem is null) continue;
-                var storedAllData = GetProperty(historyItem, "StoredAllData");
+                var resultSet = GetProperty(container, "QEResultSet");
+                if (resultSet is null) continue;
+                var storedAllData = GetProperty(resultSet, "StoredAllData");
                 // A grid is skipped until SSDT reports that it holds all of its data, which
                 // prevents partial row counts.
                 if (storedAllData is not bool allStored || !allStored) continue;
 
-                var columns = (GetProperty(historyItem, "ColumnNames") as IEnumerable)?
+                var columns = (GetProperty(resultSet, "ColumnNames") as IEnumerable)?
                     .Cast<object>().Select(value => Convert.ToString(value) ?? string.Empty).ToArray() ?? Array.Empty<string>();
-                var dataColumns = Convert.ToInt32(GetProperty(historyItem, "NumberOfDataColumns"), CultureInfo.InvariantCulture);
+                var dataColumns = Convert.ToInt32(GetProperty(resultSet, "NumberOfDataColumns"), CultureInfo.InvariantCulture);
                 // ColumnNames can list more entries than there are data columns. It is trimmed so
                 // the headers line up with the cells that are read.
                 if (columns.Length > dataColumns) columns = columns.Take(dataColumns).ToArray();
-                var totalRows = Convert.ToInt64(GetProperty(historyItem, "TotalNumberOfRows"), CultureInfo.InvariantCulture);
+                var totalRows = Convert.ToInt64(GetProperty(resultSet, "TotalNumberOfRows"), CultureInfo.InvariantCulture);
                 // Rows are capped at the per-request limit, which is at least 1. For example, with
                 // 5,000 rows and a limit of 200, 200 rows are read and truncated is true.
                 var rowLimit = (int)Math.Min(totalRows, activeMaximumRowsPerResult);
-                var getCellData = historyItem.GetType().GetMethod("GetCellData", BindingFlags.Instance | BindingFlags.Public)
-                    ?? throw new MissingMethodException(historyItem.GetType().FullName, "GetCellData");
+                var getCellData = resultSet.GetType().GetMethod("GetCellData", BindingFlags.Instance | BindingFlags.Public)
+                    ?? throw new MissingMethodException(resultSet.GetType().FullName, "GetCellData");
                 var rows = new object[rowLimit][];
                 for (var row = 0; row < rowLimit; row++)
                 {
                     rows[row] = new object[dataColumns];
                     for (var column = 0; column < dataColumns; column++)
                     {
-                        var value = getCellData.Invoke(historyItem, new object[] { (long)row, column });
+                        var value = getCellData.Invoke(resultSet, new object[] { (long)row, column });
                         // DBNull becomes null so the browser receives plain JSON nulls.
                         rows[row][column] = value == DBNull.Value ? null : value;
                     }
@@ -766,7 +766,7 @@ namespace SqlDebugger.Poc.Extension
         /// execution starts. The tabbed editor UI is searched on both the frame editor and the doc
         /// view, either directly or through a TabbedEditorPane.
         /// </summary>
-        private void SuppressBrokenSsdResultsSplitterTransition()
+        private void SuppressBrokenSsdtResultsSplitterTransition()
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             ErrorHandler.ThrowOnFailure(monitorSelection.GetCurrentElementValue((uint)VSConstants.VSSELELEMID.SEID_DocumentFrame, out var frameObject));
