@@ -543,11 +543,11 @@ namespace SqlDebugger.Poc.Extension
             // cleanly without writing them still throws.
             if (!IsConfigured(address))
                 throw new InvalidOperationException("The certificate was not found after installation. Run the command again and approve the administrator prompt.");
-            string nextRootPath = Path.Combine(ConfigurationDirectory, "sqlwire-root.cer");
+            string rootPath = Path.Combine(ConfigurationDirectory, "sqlwire-root.cer");
             string legacyRootPath = Path.Combine(LegacyConfigurationDirectory, "db-renlerix-root.cer");
             // Prefers the SQLWire root file and falls back to the legacy name. If neither exists,
             // File.Copy throws after the certificate was already installed.
-            string sourceRootPath = File.Exists(nextRootPath) ? nextRootPath : legacyRootPath;
+            string sourceRootPath = File.Exists(rootPath) ? rootPath : legacyRootPath;
             string desktopRootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "SQLWire Remote Browser Trust.cer");
             // Overwrites any earlier export on the desktop, so running the installer again always
             // leaves the current root certificate there.
