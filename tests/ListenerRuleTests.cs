@@ -65,13 +65,13 @@ namespace SqlDebugger.Poc.Extension.Tests
             {
                 workbench.License.GetStatus();
                 workbench.Now = workbench.Now.AddDays(4);
-                var (status, json) = workbench.SendJson("POST", "/execute", WorkbenchJobTests.Request("SELECT 1;"));
-                Assert.Equal((HttpStatusCode)402, status);
+                var (status, json) = workbench.SendJson("POST", "/execute", WorkbenchEndpointTests.Request("SELECT 1;"));
+                Assert.Equal(HttpStatusCode.PaymentRequired, status);
                 Assert.Equal("license_required", TestWorkbench.Error(json));
                 Assert.Equal(HttpStatusCode.OK, workbench.SendJson("GET", "/health").status);
                 Assert.Equal("expired", workbench.SendJson("GET", "/license/status").json["state"]);
                 Assert.Equal("stopped", workbench.SendJson("GET", "/debug/state").json["status"]);
-                Assert.Equal((HttpStatusCode)402, workbench.SendJson("POST", "/debug/start", WorkbenchJobTests.Request("SELECT 1;")).status);
+                Assert.Equal(HttpStatusCode.PaymentRequired, workbench.SendJson("POST", "/debug/start", WorkbenchEndpointTests.Request("SELECT 1;")).status);
             }
         }
 
@@ -87,11 +87,11 @@ namespace SqlDebugger.Poc.Extension.Tests
                     Assert.Equal(code, TestWorkbench.Error(json));
                     return (string)((Dictionary<string, object>)json["error"])["message"];
                 }
-                string valid = WorkbenchJobTests.Request("SELECT 1;");
+                string valid = WorkbenchEndpointTests.Request("SELECT 1;");
                 Assert.Equal("server is required.", Refused(valid.Replace("127.0.0.1,14330", " "), "invalid_request"));
                 Assert.Equal("database is required.", Refused(valid.Replace("\"sample\"", "\"\""), "invalid_request"));
                 Assert.StartsWith("SQLWire only accepts Windows authentication", Refused(valid.Replace("\"windows\"", "\"sql\""), "invalid_request"));
-                Assert.Equal("query exceeds the 250,000 character limit.", Refused(WorkbenchJobTests.Request(new string(' ', 249990) + "SELECT 1;--"), "invalid_request"));
+                Assert.Equal("query exceeds the 250,000 character limit.", Refused(WorkbenchEndpointTests.Request(new string(' ', 249990) + "SELECT 1;--"), "invalid_request"));
                 // An empty body deserialises to null and meets the null check. Mono's serializer
                 // refuses the literal null itself, so that body is only known to get a 400 here.
                 Assert.Equal("The request body is not valid JSON.", Refused("", "invalid_json"));
@@ -114,10 +114,10 @@ namespace SqlDebugger.Poc.Extension.Tests
                     Assert.Equal(true, set["truncated"]);
                     return ((ArrayList)set["rows"]).Count;
                 }
-                Assert.Equal(1, Rows(WorkbenchJobTests.Request("SELECT generate_series(1, 3);", rows: 0)));
-                Assert.Equal(10000, Rows(WorkbenchJobTests.Request("SELECT generate_series(1, 10001);", rows: 50000)));
+                Assert.Equal(1, Rows(WorkbenchEndpointTests.Request("SELECT generate_series(1, 3);", rows: 0)));
+                Assert.Equal(10000, Rows(WorkbenchEndpointTests.Request("SELECT generate_series(1, 10001);", rows: 50000)));
                 // Options without the field take the class default of 200.
-                Assert.Equal(200, Rows(WorkbenchJobTests.Request("SELECT generate_series(1, 201);").Replace(",\"maximumRowsPerResult\":200", "")));
+                Assert.Equal(200, Rows(WorkbenchEndpointTests.Request("SELECT generate_series(1, 201);").Replace(",\"maximumRowsPerResult\":200", "")));
             }
         }
 

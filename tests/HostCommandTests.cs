@@ -10,15 +10,15 @@ using Xunit;
 namespace SqlDebugger.Poc.Extension.Tests
 {
     /// <summary>
-    /// The jobs that start from Visual Studio, run through the stand-in host on port 17843.
+    /// The Tools commands and the listener they start, run through the stand-in host on port 17843.
     /// </summary>
     [Collection("port 17843")]
-    public class HostJobTests : IClassFixture<HostProcess>
+    public class HostCommandTests : IClassFixture<HostProcess>
     {
         private const string Loopback = "http://127.0.0.1:17843/";
         private readonly HostProcess host;
 
-        public HostJobTests(HostProcess host) => this.host = host;
+        public HostCommandTests(HostProcess host) => this.host = host;
 
         private static (HttpStatusCode status, string body, HttpResponseMessage response) Send(string method, string url, string? body = null, bool authorized = true)
         {

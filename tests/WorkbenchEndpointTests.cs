@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SqlDebugger.Poc.Extension.Tests
 {
-    public class WorkbenchJobTests
+    public class WorkbenchEndpointTests
     {
         private static readonly XNamespace Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
 
